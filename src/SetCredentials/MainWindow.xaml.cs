@@ -237,7 +237,7 @@ namespace SetCredentials
 			}
 		}
 
-		private void ShowPinpad()
+		public void ShowPinpad()
 		{
 			if (CheckConnectionStatus())
 			{
@@ -287,7 +287,7 @@ namespace SetCredentials
 			{
 				List<CacheString> cacheCredentials = new List<CacheString>();
 				StringBuilder cachedPassword = new StringBuilder();
-				if (connector.Login(username, otc, "", cacheCredentials, offlineOATH, cachedPassword))
+				if (connector.Login(username, otc, password, cacheCredentials, offlineOATH, cachedPassword))
 				{
 					result = "User '" + username + "' authenticated";
 

@@ -135,8 +135,8 @@ namespace SetCredentials
         /// <param name="e"></param>
         private void PinpadRefresh(object sender, RoutedEventArgs e)
         {
-            // This uses the default argument, so a refresh always takes the online path.
-            ShowPinpad();
+            // The main window shows the pad on its own path, online or offline, and keeps the string shown.
+            Master.ShowPinpad();
         }
 
         /// <summary>

@@ -45,9 +45,11 @@ namespace cydalix.acd
         private static string GetFilenameForUser(string username)
         {
             // Each character that Windows does not allow in file names becomes an underscore
-            // followed by a letter, so the username can be used as a cache file name.
+            // followed by a letter, so the username can be used as a cache file name. "_" itself
+            // is escaped first, so the underscores of the later escapes stay as they are.
             var sb = new StringBuilder(username);
-            return sb.Replace("\"", "_s")
+            return sb.Replace("_", "_u")
+                     .Replace("\"", "_s")
                      .Replace("\\", "_b")
                      .Replace("/", "_f")
                      .Replace(":", "_c")
@@ -56,7 +58,6 @@ namespace cydalix.acd
                      .Replace("<", "_l")
                      .Replace(">", "_g")
                      .Replace("|", "_p")
-                     .Replace("_", "_u")
                      .ToString();
         }
 
