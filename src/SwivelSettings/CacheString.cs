@@ -1,7 +1,3 @@
-using System;
-using System.Security.Cryptography;
-using System.Text;
-
 namespace SwivelSettings
 {
     /// <summary>
@@ -38,8 +34,7 @@ namespace SwivelSettings
         /// <returns>True when the code is the one this string was cached for</returns>
         public bool Login(string otc)
         {
-            string digest = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(otc + SecurityString)));
-            return digest.Equals(Hash);
+            return new Crypto().HashID(otc + SecurityString).Equals(Hash);
         }
     }
 }
