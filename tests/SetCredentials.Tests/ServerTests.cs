@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using AuthServer;
 using cydalix.acd;
 using SwivelSettings;
@@ -55,6 +60,79 @@ namespace SetCredentials.Tests
             server.Stop();
             connector.UserExists("dummy");
             Assert.NotEqual("", connector.GetLastError());
+        }
+
+        /// <summary>
+        /// With SSL and self-signed certificates allowed, a self-signed certificate for another host
+        /// is refused and one for the server's address is taken
+        /// </summary>
+        [Fact]
+        public void TestConnectionOverSslTakesSelfSignedCertificateOnlyForTheServer()
+        {
+            server.Stop();
+            server = new StandIn(settings.SwivelPort + 1, settings.SwivelContext, settings.SwivelSecret);
+            server.Start();
+            SetSetting("SwivelSSL", true);
+            SetSetting("SwivelAllowSelfCert", true);
+            try
+            {
+                Assert.False(PingThroughTls("other.example"));
+                Assert.True(PingThroughTls(settings.SwivelIP));
+            }
+            finally
+            {
+                SetSetting("SwivelSSL", false);
+                SetSetting("SwivelAllowSelfCert", false);
+            }
+        }
+
+        private static void SetSetting(string name, bool value)
+        {
+            typeof(LoginSettings).GetProperty(name).SetValue(LoginSettings.Instance, value);
+        }
+
+        /// <summary>
+        /// Ping the stand-in through a TLS front on the settings' port that shows a self-signed
+        /// certificate for the given host
+        /// </summary>
+        private bool PingThroughTls(string host)
+        {
+            using RSA key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=" + host, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var names = new SubjectAlternativeNameBuilder();
+            if (System.Net.IPAddress.TryParse(host, out System.Net.IPAddress address))
+            {
+                names.AddIpAddress(address);
+            }
+            else
+            {
+                names.AddDnsName(host);
+            }
+            request.CertificateExtensions.Add(names.Build());
+            using X509Certificate2 selfSigned = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            using X509Certificate2 certificate = X509CertificateLoader.LoadPkcs12(selfSigned.Export(X509ContentType.Pfx), null);
+
+            var listener = new TcpListener(System.Net.IPAddress.Loopback, settings.SwivelPort);
+            listener.Start();
+            TcpClient front = null;
+            Task.Run(async () =>
+            {
+                front = await listener.AcceptTcpClientAsync();
+                var tls = new SslStream(front.GetStream());
+                await tls.AuthenticateAsServerAsync(certificate);
+                var back = new TcpClient("127.0.0.1", settings.SwivelPort + 1);
+                await Task.WhenAny(tls.CopyToAsync(back.GetStream()), back.GetStream().CopyToAsync(tls));
+                back.Dispose();
+            });
+            try
+            {
+                return connector.Ping();
+            }
+            finally
+            {
+                listener.Stop();
+                front?.Dispose();
+            }
         }
 
         [Fact]

@@ -197,7 +197,10 @@ namespace cydalix.acd
 
 		private bool DummyCertificateValidator(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
 		{
-			return true;
+			// A self-signed certificate fails only on its untrusted root; its name must still match.
+			return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None
+				|| (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors
+					&& Array.TrueForAll(chain.ChainStatus, status => status.Status == X509ChainStatusFlags.UntrustedRoot));
 		}
 
 		private bool StrictCertificateValidator(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
@@ -533,7 +536,7 @@ namespace cydalix.acd
 				{
 					return null;
 				}
-				var decoder = new JpegBitmapDecoder(responseStream, BitmapCreateOptions.None, BitmapCacheOption.Default);
+				var decoder = new JpegBitmapDecoder(responseStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
 				return decoder.Frames[0];
 			}
 		}
@@ -553,7 +556,7 @@ namespace cydalix.acd
 				{
 					return null;
 				}
-				var decoder = new PngBitmapDecoder(responseStream, BitmapCreateOptions.None, BitmapCacheOption.Default);
+				var decoder = new PngBitmapDecoder(responseStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
 				return decoder.Frames[0];
 			}
 		}
@@ -573,7 +576,7 @@ namespace cydalix.acd
 				{
 					return null;
 				}
-				var decoder = new JpegBitmapDecoder(responseStream, BitmapCreateOptions.None, BitmapCacheOption.Default);
+				var decoder = new JpegBitmapDecoder(responseStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
 				return decoder.Frames[0];
 			}
 		}
