@@ -195,7 +195,7 @@ namespace cydalix.acd
 			return CompleteAgentRequest(builder);
 		}
 
-		private bool DummyCertificateValidator(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
+		private bool SelfSignedCertificateValidator(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
 		{
 			// A self-signed certificate fails only on its untrusted root; its name must still match.
 			return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None
@@ -261,7 +261,7 @@ namespace cydalix.acd
 
             if (settings.SwivelSSL && settings.SwivelAllowSelfCert)
             {
-                ServicePointManager.ServerCertificateValidationCallback = DummyCertificateValidator;
+                ServicePointManager.ServerCertificateValidationCallback = SelfSignedCertificateValidator;
             }
             else
             {
@@ -322,8 +322,7 @@ namespace cydalix.acd
 
         private string SendAgentXMLRequest(string request)
 		{
-			string host = GetAgentXmlUrl();
-            HttpWebResponse response = SendPostRequest(host, request);
+            HttpWebResponse response = SendPostRequest(GetAgentXmlUrl(), request);
 
             if (response == null)
             {
@@ -416,12 +415,12 @@ namespace cydalix.acd
 		{
 			string request = GetSessionStartRequest(username);
 			var el = GetAgentXmlResponseXml(request)?.DocumentElement;
-			var temp = el?["SessionID"];
-			if (temp == null)
+			var sessionIdEl = el?["SessionID"];
+			if (sessionIdEl == null)
             {
 				return null;
 			}
-			return temp.InnerText;
+			return sessionIdEl.InnerText;
 		}
 
 		public bool Login(string username, string otc, string password, List<CacheString> cacheCredentials, OfflineOathSettings offlineOath, StringBuilder cachedPassword)
