@@ -106,8 +106,7 @@ namespace SetCredentials
                 }
             }
 
-            var src = new BitmapImage(uri);
-            return src;
+            return new BitmapImage(uri);
         }
     }
 }

@@ -248,14 +248,14 @@ namespace cydalix.acd
                                 return list;
                             }
                             var type = split[0];
-                            var usernameName = split[1];
+                            var userFilename = split[1];
                             // The extension is removed here without regard to case.
                             // GetUsernameForFileName only strips a lower-case ".cache".
-                            if (usernameName.EndsWith(EXTN, true, CultureInfo.InvariantCulture))
+                            if (userFilename.EndsWith(EXTN, true, CultureInfo.InvariantCulture))
                             {
-                                usernameName = usernameName.Substring(0, usernameName.Length - EXTN.Length);
+                                userFilename = userFilename.Substring(0, userFilename.Length - EXTN.Length);
                             }
-                            var username = GetUsernameForFileName(usernameName);
+                            var username = GetUsernameForFileName(userFilename);
                             OfflineSettings offlineSettings;
                             // The Strings, MobileApp and OATH entries for one user merge into one
                             // object, because the key is the lower-cased username.
@@ -420,7 +420,7 @@ namespace cydalix.acd
             var folder = OfflineSettings.GetOfflineFolder(type);
             if (Directory.Exists(folder))
             {
-                foreach (var file in Directory.GetFiles(folder, "*.cache"))
+                foreach (var file in Directory.GetFiles(folder, "*" + EXTN))
                 {
                     var username = GetUsernameForFileName(file);
                     // One user can have files in several folders. The name is kept once, so the
